@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using Dynamo.ViewModels;
+using Dynamo.Models;
+using GenerativeDesign.Dynamo.ViewExtension;
+using Newtonsoft.Json;
+
+namespace GenerativeDesign.Dynamo.ViewExtension
+{
+    internal class PlayerHostDynamo : PlayerHost
+    {
+        private readonly DynamoModel dynamoModel;
+        private readonly DynamoServiceCallbacks dynamoHost;
+
+        public Action ExecutionEvent { get; set; }
+
+        public PlayerHostDynamo(PlayerServer server, DynamoModel objModel, DynamoServiceCallbacks objCallback) : base(server)
+        {
+            dynamoHost = objCallback;
+            dynamoModel = objModel;
+            ExecutionEvent = ExecutionEvent + OnExecute;
+            dynamoHost.Completed = ExecutionEvent;
+        }
+
+
+        public override void AddPlayerItem(PlayerItemDescriptor newItem)
+        {
+            base.AddPlayerItem(newItem);
+            ExecutionEvent();
+        }
+
+        public override bool CanSchedulePlayerItem(PlayerItemDescriptor newItem, ref string rejectionResult)
+        {
+            bool acceptable = true;
+            if (newItem.Status != PlayerItemDescriptor.ProcessingStatus.Queued)
+                acceptable = false;
+
+            if (this.dynamoModel == null || this.dynamoModel.Scheduler == null || this.dynamoModel.Scheduler.HasPendingTasks == true)
+                acceptable = false;
+
+            rejectionResult = "busy";
+            return acceptable;
+        }
+
+
+        private void RemovePlayerItemInProgress(bool success)
+        {
+            lock (this.PlayerItems)
+            {
+                if (this.PlayerItems.Count > 0)
+                {
+                    var item = this.PlayerItems.First();
+                    if (item.Status == PlayerItemDescriptor.ProcessingStatus.Running)
+                    {
+                        Dictionary<string, string> data = new Dictionary<string, string>();
+                        data["id"] = item.Id;
+                        data["path"] = item.Path;
+
+                        PlayerItemExecutionResult executionResult = ComputePlayerItemExecutionResult(item, success);
+                        data["result"] = executionResult.Result;
+                        data["resultdetails"] = executionResult.ResultDetails;
+
+                        var message = JsonConvert.SerializeObject(data);
+                        this.PlayerServer.RespondToClient(message);
+
+                        PlayerItems.RemoveAt(0);
+                    }
+                }
+            }
+        }
+
+        private PlayerItemExecutionResult ComputePlayerItemExecutionResult(PlayerItemDescriptor item, bool success)
+        {
+            PlayerItemExecutionResult result = new PlayerItemExecutionResult();
+
+            result.Result = "errors";
+            if (success == true)
+                result.Result = "editcompleted";
+
+            return result;
+        }
+
+        public void ExecuteNextPlayerItem()
+        {
+            lock (this.PlayerItems)
+            {
+                if (this.PlayerItems.Count > 0)
+                {
+                    var item = this.PlayerItems.First();
+
+                    if (item.Status != PlayerItemDescriptor.ProcessingStatus.Queued)
+                        return;
+
+                    item.Status = PlayerItemDescriptor.ProcessingStatus.Running;
+
+                    if (string.IsNullOrEmpty(item.Path) == false)
+                    {
+                        dynamoHost.OpenStudyTypeFile(item.Path);
+                    }
+                    else
+                    {
+                        if (string.IsNullOrEmpty(item.FileContents) == false)
+                        {
+                            dynamoHost.OpenJsonAsGraph(item.FileContents);
+                        }
+                    }
+                }
+            }
+        }
+
+        private void OnExecute()
+        {
+            RemovePlayerItemInProgress(true);
+            ExecuteNextPlayerItem();
+        }
+    }
+}
