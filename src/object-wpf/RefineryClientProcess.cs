@@ -103,7 +103,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension
                 LogMessage.Error("GD Extension Player Server missing");
                 return false;
             }
-            PlayerAppProcess apProcess = (playerServer.PlayerHost as PlayerHostDynamo).AppProcess;
+            PlayerAppProcess apProcess = (playerServer.PlayerHost as DynamoPlayer.PlayerHostDynamo).AppProcess;
             if (apProcess != null && apProcess.State != PlayerAppProcess.AppState.Closed)
             {
                 return false; // process already running
@@ -166,7 +166,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension
             PlayerServer serverDynamo = PlayerServer.GetExistingServer(PlayerServer.Owner.Extension);
             if (serverDynamo != null)
             {
-                PlayerHostDynamo eh = serverDynamo.PlayerHost as PlayerHostDynamo;
+                DynamoPlayer.PlayerHostDynamo eh = serverDynamo.PlayerHost as DynamoPlayer.PlayerHostDynamo;
                 eh?.AppProcess?.Terminate();
                 PlayerServer.Dismiss(serverDynamo);
             }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using Dynamo.ViewModels;
 using Dynamo.Models;
+using DynamoPlayer;
 using GenerativeDesign.Dynamo.ViewExtension;
 using Newtonsoft.Json;
 

@@ -12,6 +12,7 @@ using Dynamo.Logging;
 using Dynamo.Models;
 using Dynamo.Wpf.Extensions;
 using Dynamo.Wpf.Properties;
+using DynamoPlayer;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;

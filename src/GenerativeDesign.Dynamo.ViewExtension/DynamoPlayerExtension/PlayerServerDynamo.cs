@@ -10,6 +10,7 @@ using Dynamo.ViewModels;
 using Newtonsoft.Json;
 using vtortola.WebSockets;
 using Dynamo.Graph.Workspaces;
+using DynamoPlayer;
 
 namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
 {

@@ -17,7 +17,6 @@ using Dynamo.Models;
 using Dynamo.ViewModels;
 using Dynamo.Wpf.Extensions;
 using Dynamo.Wpf.Utilities;
-using Dynamo.Configuration;
 using GenerativeDesign.Dynamo.GraphModel.DynamoGraphModel;
 using GenerativeDesign.Dynamo.PackAndGo;
 using GenerativeDesign.Dynamo.PackAndGo.Enums;
