@@ -16,10 +16,6 @@ namespace Dynamo.Graph.Workspaces
 {
     internal static class DynFile
     {
-        private static readonly Dictionary<string, Type> NodeTypes = typeof(DynFile).Assembly.GetTypes()
-            .Where(t => typeof(NodeModel).IsAssignableFrom(t) && !t.IsAbstract)
-            .ToDictionary(t => t.FullName);
-
         public static WorkspaceModel Open(string path, CustomNodeManager customNodeManager)
         {
             var json = JObject.Parse(File.ReadAllText(path));
@@ -77,7 +73,8 @@ namespace Dynamo.Graph.Workspaces
                 var definition = customNodeManager.ResolveDefinition(Guid.Parse((string)json["FunctionSignature"]), name);
                 return new Function { Definition = definition, State = definition.Workspace == null ? ElementState.Error : ElementState.Active };
             }
-            if (!NodeTypes.TryGetValue(typeName, out var type))
+            var type = typeof(DynFile).Assembly.GetType(typeName);
+            if (type == null || type.IsAbstract || !typeof(NodeModel).IsAssignableFrom(type))
                 return new DummyNode { OriginalNodeContent = json };
             var node = (NodeModel)Activator.CreateInstance(type);
             node.ReadJson(json);
