@@ -63,15 +63,13 @@ namespace GenerativeDesign.Tests
                 .Node(Dyn.FilePath, "First", new { InputValue = first })
                 .Node(Dyn.FilePath, "Second", new { InputValue = second })
                 .Node(Dyn.FilePath, "Again", new { InputValue = first }));
-            var rule = new DuplicateFileReferenceNamesRule();
             Assert.DoesNotContain(nameof(DuplicateFileReferenceNamesRule), host.Failing().Keys);
 
             try
             {
                 // "Save dependent files" checked, as the view extension does
                 DuplicateFileReferenceNamesRule.isEnabled = true;
-                foreach (var r in host.Extension.LinterRules)
-                    if (r is DuplicateFileReferenceNamesRule) r.InitializeBase(ws);
+                host.Extension.LinterRules.OfType<DuplicateFileReferenceNamesRule>().Single().InitializeBase(ws);
                 Assert.Equal(["Again", "First", "Second"], host.Failing()[nameof(DuplicateFileReferenceNamesRule)]);
 
                 new DynamoModel.UpdateModelValueCommand(ws.Node("Second").GUID.ToString(), "Value", first).Execute(host.Model);
