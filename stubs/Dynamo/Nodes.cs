@@ -49,7 +49,7 @@ namespace Dynamo.Graph.Nodes
     public class NodeModel : INotifyPropertyChanged
     {
         private string name;
-        private bool isSetAsInput, isSetAsOutput;
+        private bool isSetAsInput, isSetAsOutput, isModified;
         private ElementState state = ElementState.Active;
         private object cachedValue;
 
@@ -62,7 +62,7 @@ namespace Dynamo.Graph.Nodes
         public bool IsSetAsOutput { get => isSetAsOutput; set => Set(ref isSetAsOutput, value, nameof(IsSetAsOutput)); }
         public ElementState State { get => state; set => Set(ref state, value, nameof(State)); }
         public object CachedValue { get => cachedValue; set => Set(ref cachedValue, value, nameof(CachedValue)); }
-        public bool IsModified { get; private set; }
+        public bool IsModified { get => isModified; private set => Set(ref isModified, value, nameof(IsModified)); }
         public virtual bool IsInputNode => false;
         public virtual string CreationName => GetType().FullName;
         public List<PortModel> InPorts { get; } = new List<PortModel>();

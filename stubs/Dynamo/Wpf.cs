@@ -54,8 +54,25 @@ namespace Dynamo.ViewModels
         public DynamoViewModel(DynamoModel model)
         {
             Model = model;
-            OpenIfSavedCommand = new DelegateCommand(p => Model.ExecuteCommand((DynamoModel.RecordableCommand)p));
-            OpenCommand = new DelegateCommand(p => Model.ExecuteCommand(new DynamoModel.OpenFileCommand((string)p)));
+            OpenIfSavedCommand = new DelegateCommand(p =>
+            {
+                if (!CurrentSpace.HasUnsavedChanges || AskUserToSaveWorkspaceOrCancel(CurrentSpace))
+                    Open((DynamoModel.RecordableCommand)p);
+            });
+            OpenCommand = new DelegateCommand(p => Open(new DynamoModel.OpenFileCommand((string)p)));
+        }
+
+        /// <summary>Opens a graph; a graph that cannot be opened is logged, and the current one stays.</summary>
+        private void Open(DynamoModel.RecordableCommand command)
+        {
+            try
+            {
+                Model.ExecuteCommand(command);
+            }
+            catch (Exception e)
+            {
+                Model.Logger.Log("Could not open the graph: " + e.Message);
+            }
         }
 
         public DynamoModel Model { get; }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Dynamo.Graph.Nodes;
+using Dynamo.ViewModels;
 using DynamoPlayer;
 using GenerativeDesign.Dynamo.ViewExtension;
 using GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension;
@@ -58,6 +59,12 @@ namespace GenerativeDesign.Tests
                 .Node(Dyn.String, "Hidden", new { InputValue = "not an input" })
                 .Connect("Ratio", "Result")
                 .Save(Path.Combine(host.Folder, "Study.dyn")));
+
+            // a graph that cannot be opened is no graph to act on: the study stays the current one
+            var broken = Path.Combine(host.Folder, "Broken.dyn");
+            File.WriteAllText(broken, "not a graph");
+            Assert.False(DynamoModelDelegates.OpenGraph(new DynamoViewModel(host.Model), broken));
+            Assert.Same(ws, host.Workspace);
 
             Assert.True(DynamoModelDelegates.GetInputsFromWorkspace(ws, out var inputs));
             var nodes = JsonConvert.DeserializeObject<List<PlayerItemNode>>(inputs).ToDictionary(n => n.NickName);

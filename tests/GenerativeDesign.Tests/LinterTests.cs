@@ -92,6 +92,9 @@ namespace GenerativeDesign.Tests
 
             ws.Run();
             Assert.DoesNotContain(nameof(GraphModifiedRule), host.Failing().Keys);
+
+            new DynamoModel.UpdateModelValueCommand(ws.Node("Count").GUID.ToString(), "Value", "6").Execute(host.Model);
+            Assert.Contains(nameof(GraphModifiedRule), host.Failing().Keys);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension
         private readonly DynamoModel dynamoModel;
         private readonly DynamoServiceCallbacks dynamoHost;
 
-        public Action ExecutionEvent { get; set; }
+        public Action<bool> ExecutionEvent { get; set; }
 
         public PlayerHostDynamo(PlayerServer server, DynamoModel objModel, DynamoServiceCallbacks objCallback) : base(server)
         {
@@ -29,7 +29,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension
         public override void AddPlayerItem(PlayerItemDescriptor newItem)
         {
             base.AddPlayerItem(newItem);
-            ExecutionEvent();
+            ExecutionEvent(false);
         }
 
         public override bool CanSchedulePlayerItem(PlayerItemDescriptor newItem, ref string rejectionResult)
@@ -111,9 +111,9 @@ namespace GenerativeDesign.Dynamo.ViewExtension
             }
         }
 
-        private void OnExecute()
+        private void OnExecute(bool success)
         {
-            RemovePlayerItemInProgress(true);
+            RemovePlayerItemInProgress(success);
             ExecuteNextPlayerItem();
         }
     }

@@ -43,7 +43,8 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
             DynamoModel.OpenFileCommand cmd = new DynamoModel.OpenFileCommand(graphPath, true);
             dynamoViewModel.OpenIfSavedCommand.Execute(cmd);
 
-            return true;
+            // false when the user cancelled or the graph could not be opened
+            return dynamoViewModel.CurrentSpace.FileName != null && dynamoViewModel.CurrentSpace.FileName.Equals(graphPath, StringComparison.InvariantCultureIgnoreCase);
         }
 
         public static Boolean GetInputsFromWorkspace(HomeWorkspaceModel workspace, out String inputs)

@@ -22,6 +22,8 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
 
         private readonly Action executionEvent;
 
+        private bool itemOpened;
+
         public PlayerHostDynamo( PlayerServer server, DynamoModel model, System.Windows.Window window, DynamoModelWorkflows callbacks) : base(server)
         {
 
@@ -87,8 +89,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
                 if (!CheckConnection())
                 {
                     // in case the connection has been broken, just ignore the result
-                    // and keep waiting for a valid status
-                    dynamoWindow.Dispatcher.BeginInvoke(this.executionEvent);
+                    // and keep waiting for a valid status: ExecuteNextPlayerItem posts the next check
                     return;
                 }
 
@@ -142,7 +143,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
                     result.Result = "errors";
                     break;
                 case PlayerItemDescriptor.ProcessingStatus.Opening:
-                    result.Result = "editcompleted";
+                    result.Result = itemOpened ? "editcompleted" : "errors";
                     break;
                 case PlayerItemDescriptor.ProcessingStatus.SavingInfo:
                     string resultingInputs;
@@ -196,13 +197,14 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
                     case PlayerItemDescriptor.ProcessingStatus.Open:
                         {
                             item.Status = PlayerItemDescriptor.ProcessingStatus.Opening;
+                            itemOpened = false;
                             if (!String.IsNullOrEmpty(item.Path))
                             {
-                                this.dynamoHost.OpenGraph(item.Path);
+                                itemOpened = this.dynamoHost.OpenGraph(item.Path);
                             }
                             else if (!String.IsNullOrEmpty(item.FileContents))
                             {
-                                this.dynamoHost.OpenJsonAsGraph(item.FileContents);
+                                itemOpened = this.dynamoHost.OpenJsonAsGraph(item.FileContents);
                             }
                         }
                         break;

@@ -50,7 +50,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension.LinterRules
 
     /// <summary>
     /// Rule for a graph changed since its last run while it runs manually.
-    /// GenerativeDesignExtension reports it on run type and evaluation events; on other changes it is evaluated the same way.
+    /// GenerativeDesignExtension reports it on run type and evaluation events; when a node is modified or run it is evaluated the same way.
     /// </summary>
     internal class GraphModifiedRule : WholeGraphRule
     {
@@ -69,7 +69,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension.LinterRules
         /// <summary>
         /// The evaluation is based on if one of these collection of events is true.
         /// </summary>
-        public override List<string> EvaluationTriggerEvents => [];
+        public override List<string> EvaluationTriggerEvents => ["IsModified"];
 
         protected override Tuple<RuleEvaluationStatusEnum, HashSet<string>> EvaluateFunction(WorkspaceModel workspaceModel, string changedEvent)
         {

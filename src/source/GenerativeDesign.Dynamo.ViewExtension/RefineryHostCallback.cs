@@ -111,13 +111,14 @@ namespace GenerativeDesign.Dynamo.ViewExtension
             string incomingGraphName = (string)dyn["Name"];
             bool success = false;
             string dialogText = Resources.MessageBox_Message_GraphDoesNotMatch;
-            MessageBoxResult openGraphDialog = MessageBoxResult.No;
-
             WorkspaceModel workspace = DynamoViewModel.CurrentSpace;
-            DynamoWindow.Dispatcher.Invoke(new Action(() =>
-            {
-                openGraphDialog = MessageBox.Show(DynamoWindow, dialogText, Resources.MessageBox_Caption_Warning, MessageBoxButton.YesNo, MessageBoxImage.Question);
-            }));
+            MessageBoxResult openGraphDialog = incomingGraphName == workspace.Name ? MessageBoxResult.Yes : MessageBoxResult.No;
+
+            if (openGraphDialog != MessageBoxResult.Yes)
+                DynamoWindow.Dispatcher.Invoke(new Action(() =>
+                {
+                    openGraphDialog = MessageBox.Show(DynamoWindow, dialogText, Resources.MessageBox_Caption_Warning, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                }));
 
             bool graphHasUnSavedChanges = workspace.HasUnsavedChanges;
             if (openGraphDialog == MessageBoxResult.Yes)

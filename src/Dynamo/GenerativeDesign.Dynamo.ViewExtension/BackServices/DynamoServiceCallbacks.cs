@@ -19,7 +19,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension
         private readonly DynamoViewModel DynamoViewModel;
         private readonly Window DynamoWindow;
 
-        public Action Completed { get; set; }
+        public Action<bool> Completed { get; set; }
 
         /// <summary>
         /// Constructs class based on Dynamo's WPF interface - namely the ViewLoadedParams object.
@@ -41,13 +41,15 @@ namespace GenerativeDesign.Dynamo.ViewExtension
             string incomingGraphName = (string)fileContentsAsJson["Name"];
 
             string dialogText = Resources.MessageBox_Message_GraphDoesNotMatch;
-            MessageBoxResult openGraphDialog = MessageBoxResult.No;
+            MessageBoxResult openGraphDialog = incomingGraphName == DynamoViewModel.CurrentSpace.Name ? MessageBoxResult.Yes : MessageBoxResult.No;
+            bool actionTaken = false;
 
-            // ask the user if they want to open Dynamo graph
-            DynamoWindow.Dispatcher.Invoke(new Action(() =>
-            {
-                openGraphDialog = MessageBox.Show(DynamoWindow, dialogText, Resources.MessageBox_Caption_Warning, MessageBoxButton.YesNo, MessageBoxImage.Question);
-            }));
+            // ask the user if they want to open a Dynamo graph that does not match the current one
+            if (openGraphDialog != MessageBoxResult.Yes)
+                DynamoWindow.Dispatcher.Invoke(new Action(() =>
+                {
+                    openGraphDialog = MessageBox.Show(DynamoWindow, dialogText, Resources.MessageBox_Caption_Warning, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                }));
 
             // if the user wants to open graph, ask him to save current workspace
             if (openGraphDialog == MessageBoxResult.Yes)
@@ -58,11 +60,11 @@ namespace GenerativeDesign.Dynamo.ViewExtension
                     return true;
                 };
 
-                bool actionTaken = HandleExistingDocumentAndPerformAction(action);
+                actionTaken = HandleExistingDocumentAndPerformAction(action);
             }
 
             if (Completed != null)
-                Completed();
+                Completed(actionTaken);
         }
 
         /// <summary>
@@ -109,7 +111,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension
             bool actionTaken = HandleExistingDocumentAndPerformAction(action);
 
             if (Completed != null)
-                Completed();
+                Completed(actionTaken);
 
             return actionTaken;
         }
