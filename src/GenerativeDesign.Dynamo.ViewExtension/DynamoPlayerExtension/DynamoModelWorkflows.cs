@@ -34,8 +34,10 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
                 return false;
             }
 
+            bool isCurrentGraph() => dynamoViewModel.CurrentSpace.FileName != null && dynamoViewModel.CurrentSpace.FileName.Equals(graphPath, StringComparison.InvariantCultureIgnoreCase);
+
             // don't open the graph if it is already open (keeps editor state)
-            if (dynamoViewModel.CurrentSpace.FileName != null && dynamoViewModel.CurrentSpace.FileName.Equals(graphPath, StringComparison.InvariantCultureIgnoreCase))
+            if (isCurrentGraph())
             {
                 return true;
             }
@@ -44,7 +46,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
             dynamoViewModel.OpenIfSavedCommand.Execute(cmd);
 
             // false when the user cancelled or the graph could not be opened
-            return dynamoViewModel.CurrentSpace.FileName != null && dynamoViewModel.CurrentSpace.FileName.Equals(graphPath, StringComparison.InvariantCultureIgnoreCase);
+            return isCurrentGraph();
         }
 
         public static Boolean GetInputsFromWorkspace(HomeWorkspaceModel workspace, out String inputs)
