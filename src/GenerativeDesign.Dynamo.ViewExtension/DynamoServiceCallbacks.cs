@@ -79,12 +79,12 @@ namespace GenerativeDesign.Dynamo.ViewExtension
             string incomingGraphNameAsDynFile = Path.GetFileName(incomingGraphName + ".dyn");
             string myTempFile = Path.Combine(Path.GetTempPath(), incomingGraphNameAsDynFile);
 
-            JObject o = JObject.Parse(filecontents);
+            JObject graphJson = JObject.Parse(filecontents);
 
             using (StreamWriter file = File.CreateText(myTempFile))
             using (JsonTextWriter writer = new JsonTextWriter(file))
             {
-                o.WriteTo(writer);
+                graphJson.WriteTo(writer);
             }
 
             DynamoWindow.Dispatcher.Invoke(new Action(() =>

@@ -129,12 +129,12 @@ namespace GenerativeDesign.Dynamo.ViewExtension
             if (ReadyParamsRef.CurrentWorkspaceModel is not HomeWorkspaceModel currentWorkspace)
                 return;
 
-            var rer = rs.RunType == RunType.Manual
+            var status = rs.RunType == RunType.Manual
                 && NodesHaveBeenModified(currentWorkspace)
                 ? RuleEvaluationStatusEnum.Failed
                 : RuleEvaluationStatusEnum.Passed;
 
-            var r = new GraphRuleEvaluationResult (graphModifiedRule.Id, rer, graphModifiedRule.SeverityCode, new HashSet<string>());
+            var r = new GraphRuleEvaluationResult (graphModifiedRule.Id, status, graphModifiedRule.SeverityCode, new HashSet<string>());
             graphModifiedRule.OnRuleEvaluated(r);
         }
 

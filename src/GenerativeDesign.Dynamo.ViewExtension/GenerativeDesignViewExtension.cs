@@ -53,7 +53,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension
         public void Loaded(ViewLoadedParams p)
         {
             viewLoadedParams = p;
-            dynamoViewModel = (p.DynamoWindow as FrameworkElement).DataContext as DynamoViewModel;
+            dynamoViewModel = p.DynamoWindow.DataContext as DynamoViewModel;
 
             // DispatcherObject can be created outside the UI thread
             this.dispatcher = new DynamoThreadDispatcher(p.DynamoWindow.Dispatcher);
@@ -143,11 +143,11 @@ namespace GenerativeDesign.Dynamo.ViewExtension
         {
             IPreferences preferences = p.StartupParams.Preferences;
             var dynamoModel = (p.DynamoWindow.DataContext as DynamoViewModel).Model;
-            var customeNodeManager = dynamoModel.CustomNodeManager;
+            var customNodeManager = dynamoModel.CustomNodeManager;
             IPathManager pathManager = p.StartupParams.PathManager;
             var logger = dynamoModel.Logger;
 
-            studiesManager = new PackAndGoManager(dynamoModel, customeNodeManager, preferences, pathManager, logger)
+            studiesManager = new PackAndGoManager(dynamoModel, customNodeManager, preferences, pathManager, logger)
             {
                 OnResolveDependencies = () =>
                 {
@@ -362,9 +362,9 @@ namespace GenerativeDesign.Dynamo.ViewExtension
 
             if (Properties.Settings.Default.DisableSaveStudyWarnings == false)
             {
-                StudyNotification un = new StudyNotification(Properties.Resources.UpdateStudyType_Title, Properties.Resources.UpdateStudyType_Message, Properties.Resources.UpdateStudyType_Button, null, false);
-                un.Owner = DynamoWindow;
-                un.ShowDialog();
+                StudyNotification notification = new StudyNotification(Properties.Resources.UpdateStudyType_Title, Properties.Resources.UpdateStudyType_Message, Properties.Resources.UpdateStudyType_Button, null, false);
+                notification.Owner = DynamoWindow;
+                notification.ShowDialog();
             }
 
         }
@@ -435,8 +435,8 @@ namespace GenerativeDesign.Dynamo.ViewExtension
             {
                 this.baseVisualizationViewModel = new BaseVisualizationViewModel(
                     viewLoadedParams.CurrentWorkspaceModel,
-                    (dynamoViewModel as DynamoViewModel).CurrentSpaceViewModel,
-                    dynamoViewModel as DynamoViewModel,
+                    dynamoViewModel.CurrentSpaceViewModel,
+                    dynamoViewModel,
                     DynamoWindow,
                     graphModel,
                     this.dispatcher);

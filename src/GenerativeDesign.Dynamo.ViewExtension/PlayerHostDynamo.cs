@@ -13,16 +13,16 @@ namespace GenerativeDesign.Dynamo.ViewExtension
     internal class PlayerHostDynamo : PlayerHost
     {
         private readonly DynamoModel dynamoModel;
-        private readonly DynamoServiceCallbacks dynamoHost;
+        private readonly DynamoServiceCallbacks callbacks;
 
         public Action<bool> ExecutionEvent { get; set; }
 
-        public PlayerHostDynamo(PlayerServer server, DynamoModel objModel, DynamoServiceCallbacks objCallback) : base(server)
+        public PlayerHostDynamo(PlayerServer server, DynamoModel model, DynamoServiceCallbacks callbacks) : base(server)
         {
-            dynamoHost = objCallback;
-            dynamoModel = objModel;
-            ExecutionEvent = ExecutionEvent + OnExecute;
-            dynamoHost.Completed = ExecutionEvent;
+            this.callbacks = callbacks;
+            dynamoModel = model;
+            ExecutionEvent += OnExecute;
+            callbacks.Completed = ExecutionEvent;
         }
 
 
@@ -98,13 +98,13 @@ namespace GenerativeDesign.Dynamo.ViewExtension
 
                     if (string.IsNullOrEmpty(item.Path) == false)
                     {
-                        dynamoHost.OpenStudyTypeFile(item.Path);
+                        callbacks.OpenStudyTypeFile(item.Path);
                     }
                     else
                     {
                         if (string.IsNullOrEmpty(item.FileContents) == false)
                         {
-                            dynamoHost.OpenJsonAsGraph(item.FileContents);
+                            callbacks.OpenJsonAsGraph(item.FileContents);
                         }
                     }
                 }

@@ -4,8 +4,6 @@ using DynamoPlayer;
 using System;
 using System.IO;
 using System.Reflection;
-using System.Windows;
-using System.Windows.Threading;
 using Dynamo.Logging;
 
 namespace GenerativeDesign.Dynamo.ViewExtension
@@ -38,11 +36,11 @@ namespace GenerativeDesign.Dynamo.ViewExtension
         /// </summary>
         private static PlayerServer CreateServer(ViewLoadedParams viewParams)
         {
-            var dynamoViewModel = ((FrameworkElement)viewParams.DynamoWindow).DataContext as DynamoViewModel;
+            var dynamoViewModel = viewParams.DynamoWindow.DataContext as DynamoViewModel;
 
             var dynamoHost = new PlayerHostDynamoDefault(dynamoViewModel.Model, new DynamoPlayerLogger<PlayerHostDynamoDefault>());
             dynamoHost.DynamoViewModel = dynamoViewModel;
-            dynamoHost.ExecutionThread = (viewParams.DynamoWindow as DispatcherObject).Dispatcher;
+            dynamoHost.ExecutionThread = viewParams.DynamoWindow.Dispatcher;
 
             var dynamoWorkflows = new DynamoModelWorkflows(dynamoHost, new DynamoPlayerLogger<DynamoModelWorkflows>());
             var dynamoController = new DynamoController(new DynamoControllerImplementation(dynamoHost, dynamoWorkflows, new DynamoPlayerLogger<DynamoControllerImplementation>()));
@@ -103,8 +101,8 @@ namespace GenerativeDesign.Dynamo.ViewExtension
                 LogMessage.Error("GD Extension Player Server missing");
                 return false;
             }
-            PlayerAppProcess apProcess = (playerServer.PlayerHost as DynamoPlayer.PlayerHostDynamo).AppProcess;
-            if (apProcess != null && apProcess.State != PlayerAppProcess.AppState.Closed)
+            PlayerAppProcess appProcess = (playerServer.PlayerHost as DynamoPlayer.PlayerHostDynamo).AppProcess;
+            if (appProcess != null && appProcess.State != PlayerAppProcess.AppState.Closed)
             {
                 return false; // process already running
             }
@@ -166,8 +164,8 @@ namespace GenerativeDesign.Dynamo.ViewExtension
             PlayerServer serverDynamo = PlayerServer.GetExistingServer(PlayerServer.Owner.Extension);
             if (serverDynamo != null)
             {
-                DynamoPlayer.PlayerHostDynamo eh = serverDynamo.PlayerHost as DynamoPlayer.PlayerHostDynamo;
-                eh?.AppProcess?.Terminate();
+                DynamoPlayer.PlayerHostDynamo playerHost = serverDynamo.PlayerHost as DynamoPlayer.PlayerHostDynamo;
+                playerHost?.AppProcess?.Terminate();
                 PlayerServer.Dismiss(serverDynamo);
             }
         }

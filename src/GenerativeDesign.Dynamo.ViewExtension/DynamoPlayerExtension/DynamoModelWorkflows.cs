@@ -376,7 +376,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
 
         public static List<String> getDropdownNodeChoiceList(DSDropDownBase dropDownNode)
         {
-            return dropDownNode.Items.Select((xx, idx) => $"{idx}:{xx.Name}")
+            return dropDownNode.Items.Select((item, index) => $"{index}:{item.Name}")
                                .ToList();
         }
 
@@ -573,8 +573,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
         {
             get
             {
-                const string v = "Text";
-                return (node.GetType().GetProperty(v).GetValue(node) as String);
+                return (node.GetType().GetProperty("Text").GetValue(node) as String);
             }
         }
 
@@ -582,8 +581,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
         {
             get
             {
-                const string v = "Selection";
-                return (node.GetType().GetProperty(v).GetValue(node) as System.Collections.IEnumerable).Cast<object>();
+                return (node.GetType().GetProperty("Selection").GetValue(node) as System.Collections.IEnumerable).Cast<object>();
             }
         }
 

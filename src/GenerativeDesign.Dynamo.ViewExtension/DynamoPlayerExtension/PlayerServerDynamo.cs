@@ -18,16 +18,16 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
     {
         private readonly DynamoModel dynamoModel;
         private readonly System.Windows.Window dynamoWindow;
-        private readonly DynamoModelWorkflows dynamoHost;
+        private readonly DynamoModelWorkflows workflows;
 
         private readonly Action executionEvent;
 
         private bool itemOpened;
 
-        public PlayerHostDynamo( PlayerServer server, DynamoModel model, System.Windows.Window window, DynamoModelWorkflows callbacks) : base(server)
+        public PlayerHostDynamo( PlayerServer server, DynamoModel model, System.Windows.Window window, DynamoModelWorkflows workflows) : base(server)
         {
 
-            this.dynamoHost = callbacks;
+            this.workflows = workflows;
             this.dynamoModel = model;
             this.dynamoWindow = window;
 
@@ -93,16 +93,16 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
                     return;
                 }
 
-                Dictionary<string, string> r1 = new Dictionary<string, string>();
-                r1["id"] = item.Id;
-                r1["path"] = item.Path;
+                Dictionary<string, string> data = new Dictionary<string, string>();
+                data["id"] = item.Id;
+                data["path"] = item.Path;
 
                 var result = ComputePlayerItemExecutionResult(item);
-                r1["result"] = result.Result;
-                r1["resultdetails"] = result.ResultDetails;
-                r1["resultgraph"] = result.ResultGraph;
+                data["result"] = result.Result;
+                data["resultdetails"] = result.ResultDetails;
+                data["resultgraph"] = result.ResultGraph;
 
-                string json = JsonConvert.SerializeObject(r1);
+                string json = JsonConvert.SerializeObject(data);
                 this.PlayerServer.RespondToClient(json);
 
                 PlayerItems.RemoveAt(0);
@@ -128,12 +128,12 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
             {
                 case PlayerItemDescriptor.ProcessingStatus.Playing:
                     string inputs;
-                    this.dynamoHost.GetInputsFromGraph(item.Path, out inputs);
+                    this.workflows.GetInputsFromGraph(item.Path, out inputs);
                     result.ResultDetails = inputs;
-                    GraphStatus computeGraphStatus;
-                    if (dynamoHost.ComputeGraphStatus(item.Path, item.IgnoreInputs, out computeGraphStatus))
+                    GraphStatus graphStatus;
+                    if (workflows.ComputeGraphStatus(item.Path, item.IgnoreInputs, out graphStatus))
                     {
-                        if (computeGraphStatus == GraphStatus.Ok)
+                        if (graphStatus == GraphStatus.Ok)
                         {
                             result.Result = "success";
                             break;
@@ -147,7 +147,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
                     break;
                 case PlayerItemDescriptor.ProcessingStatus.SavingInfo:
                     string resultingInputs;
-                    this.dynamoHost.GetInputsFromGraph(item.Path, out resultingInputs);
+                    this.workflows.GetInputsFromGraph(item.Path, out resultingInputs);
                     result.ResultDetails = resultingInputs;
                     result.Result = "nodeinfocompleted";
                     break;
@@ -179,12 +179,12 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
                     try
                     {
                         List<PlayerItemNode> inputNodes = JsonConvert.DeserializeObject<List<PlayerItemNode>>(item.NodeDetails);
-                        inputNodes.ForEach(xx => xx.ChoiceList = null);
+                        inputNodes.ForEach(inputNode => inputNode.ChoiceList = null);
                         item.NodeDetails = JsonConvert.SerializeObject(inputNodes);
                     }
-                    catch (Exception xx)
+                    catch (Exception ex)
                     {
-                        global::Dynamo.Logging.LogMessage.Error("Exception parsing NodeDetails: " + xx.Message);
+                        global::Dynamo.Logging.LogMessage.Error("Exception parsing NodeDetails: " + ex.Message);
                     }
                 }
 
@@ -192,7 +192,7 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
                 {
                     case PlayerItemDescriptor.ProcessingStatus.Play:
                         item.Status = PlayerItemDescriptor.ProcessingStatus.Playing;
-                        this.dynamoHost.RunGraph(item.Path, item.NodeDetails);
+                        this.workflows.RunGraph(item.Path, item.NodeDetails);
                         break;
                     case PlayerItemDescriptor.ProcessingStatus.Open:
                         {
@@ -200,17 +200,17 @@ namespace GenerativeDesign.Dynamo.ViewExtension.DynamoPlayerExtension
                             itemOpened = false;
                             if (!String.IsNullOrEmpty(item.Path))
                             {
-                                itemOpened = this.dynamoHost.OpenGraph(item.Path);
+                                itemOpened = this.workflows.OpenGraph(item.Path);
                             }
                             else if (!String.IsNullOrEmpty(item.FileContents))
                             {
-                                itemOpened = this.dynamoHost.OpenJsonAsGraph(item.FileContents);
+                                itemOpened = this.workflows.OpenJsonAsGraph(item.FileContents);
                             }
                         }
                         break;
                     case PlayerItemDescriptor.ProcessingStatus.SaveInfo:
                         item.Status = PlayerItemDescriptor.ProcessingStatus.SavingInfo;
-                        this.dynamoHost.SetInputsToGraph(item.Path, item.NodeDetails);
+                        this.workflows.SetInputsToGraph(item.Path, item.NodeDetails);
                         break;
                     case PlayerItemDescriptor.ProcessingStatus.CleanupPackages:
                         {
